@@ -30,7 +30,7 @@ public class SplashForm : Form
         Opacity = 0;
 
         // Rounded corners
-        Region = Region.FromHrgn(NativeMethods.CreateRoundRectRgn(0, 0, Width, Height, 18, 18));
+        Region = new Region(RoundedRect(0, 0, Width, Height, 9));
 
         Paint += OnPaint;
 
