@@ -10,7 +10,7 @@ namespace TorlaRia
 {
     public static class PreActivationUpdater
     {
-        private const string BaseUrl = "https://pos-cloud.example";
+        private static readonly string BaseUrl = TeltadorLicense.CLOUD_BASE;
 
         public static bool CheckAndInstallIfAvailable(string currentVersion)
         {

@@ -11,10 +11,10 @@ namespace TorlaRia
 {
     public static class TeltadorLicense
     {
-        public const string CLOUD_BASE = "https://pos-cloud.example";
-        public const string API_ACTIVATE = CLOUD_BASE + "/api/platform/pos/activate";
-        public const string API_HEARTBEAT = CLOUD_BASE + "/api/platform/pos/heartbeat";
-        public const string API_DEACTIVATE = CLOUD_BASE + "/api/platform/pos/deactivate";
+        public static readonly string CLOUD_BASE = Environment.GetEnvironmentVariable("TORLARIA_CLOUD_URL") ?? "https://pos-cloud.example";
+        public static readonly string API_ACTIVATE = CLOUD_BASE + "/api/platform/pos/activate";
+        public static readonly string API_HEARTBEAT = CLOUD_BASE + "/api/platform/pos/heartbeat";
+        public static readonly string API_DEACTIVATE = CLOUD_BASE + "/api/platform/pos/deactivate";
 
         // Version of THIS desktop app. Stamped into every heartbeat so the cloud
         // can see which build each machine is running.

@@ -18,7 +18,7 @@ namespace TorlaRia
     {
         private const string AppName = "TORLARIA";
         private const string AppVersion = "1.10.4";
-        private const string BaseUrl = "https://vendor.example";          // API origin
+        private static readonly string BaseUrl = Environment.GetEnvironmentVariable("TORLARIA_VENDOR_URL") ?? "https://vendor.example";          // API origin
         private const string MarketingUrl = "https://vendor.example/pos";  // Web POS page
 
         private readonly string _dataDir;
@@ -445,7 +445,7 @@ namespace TorlaRia
                 {
                     try
                     {
-                        var manifestResp = await _http.GetAsync("https://vendor.example/downloads/pos-update-manifest.json");
+                        var manifestResp = await _http.GetAsync($"{BaseUrl}/downloads/pos-update-manifest.json");
                         if (manifestResp.IsSuccessStatusCode)
                         {
                             var manifestBody = await manifestResp.Content.ReadAsStringAsync();
