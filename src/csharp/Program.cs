@@ -44,7 +44,9 @@ namespace TorlaRia
                 if (r != DialogResult.Retry) return;
             }
 
-            Application.Run(new MainForm(splash));
+            var main = new MainForm(splash);
+            TeltadorLicense.StartHeartbeatTimer(main);
+            Application.Run(main);
         }
     }
 }
