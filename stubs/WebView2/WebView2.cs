@@ -96,7 +96,7 @@ namespace Microsoft.Web.WebView2.WinForms
         {
             base.OnPaint(e);
             TextRenderer.DrawText(e.Graphics, Text, Font, ClientRectangle, Color.FromArgb(71, 85, 105),
-                TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak);
+                TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix);
         }
     }
 }
