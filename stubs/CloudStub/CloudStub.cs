@@ -64,9 +64,6 @@ namespace TorlaRia.Stubs
                     body = new { error = "Activation refused.", hint = "This licence server stand-in activates no device." };
                     break;
                 case "POST /api/platform/pos/heartbeat":
-                    status = 401;
-                    body = new { error = "Device activation not recognised." };
-                    break;
                 case "POST /api/platform/pos/deactivate":
                     status = 401;
                     body = new { error = "Device activation not recognised." };

@@ -12,12 +12,10 @@ namespace Microsoft.Web.WebView2.Core
 {
     public class CoreWebView2Environment
     {
-        public string UserDataFolder { get; private set; }
-
         public static Task<CoreWebView2Environment> CreateAsync(string userDataFolder = null)
         {
             if (!string.IsNullOrEmpty(userDataFolder)) Directory.CreateDirectory(userDataFolder);
-            return Task.FromResult(new CoreWebView2Environment { UserDataFolder = userDataFolder });
+            return Task.FromResult(new CoreWebView2Environment());
         }
     }
 
@@ -32,10 +30,7 @@ namespace Microsoft.Web.WebView2.Core
         public bool Handled { get; set; }
     }
 
-    public class CoreWebView2NavigationCompletedEventArgs : EventArgs
-    {
-        public bool IsSuccess { get; set; } = true;
-    }
+    public class CoreWebView2NavigationCompletedEventArgs : EventArgs { }
 
     public class CoreWebView2
     {
@@ -44,7 +39,7 @@ namespace Microsoft.Web.WebView2.Core
         internal CoreWebView2(Control view) { _view = view; }
 
         public CoreWebView2Settings Settings { get; } = new CoreWebView2Settings();
-        public string Source { get; private set; } = "about:blank";
+        internal string Source { get; private set; } = "about:blank";
 
         // No page opens windows here; the event exists for MainForm's handler.
 #pragma warning disable CS0067
