@@ -52,9 +52,6 @@ namespace TorlaRia.Stubs
         {
             var req = ctx.Request;
             string origin = req.Url.GetLeftPart(UriPartial.Authority);
-            var newest = Directory.Exists(releases)
-                ? Directory.GetFiles(releases, Prefix + "*.exe").OrderByDescending(VersionOf, Comparer<string>.Create(CompareVersions)).FirstOrDefault()
-                : null;
             object body;
             int status = 200;
             switch (req.HttpMethod + " " + req.Url.AbsolutePath)
@@ -77,6 +74,7 @@ namespace TorlaRia.Stubs
                     body = new { error = "Licence key not recognised." };
                     break;
                 case "GET /api/pos-app/check-update":
+                    string newest = Newest(releases);
                     if (newest == null || CompareVersions(VersionOf(newest), req.QueryString["version"] ?? "") <= 0)
                     {
                         body = new { update_available = false };
@@ -94,6 +92,7 @@ namespace TorlaRia.Stubs
                     };
                     break;
                 case "GET /downloads/pos-update-manifest.json":
+                    newest = Newest(releases);
                     body = new { files = newest == null ? new object[0] : new object[] { new { name = Path.GetFileName(newest), sha256 = Sha256(newest), sizeBytes = new FileInfo(newest).Length } } };
                     break;
                 default:
@@ -123,6 +122,10 @@ namespace TorlaRia.Stubs
             }
             catch { }
         }
+
+        private static string Newest(string releases) => Directory.Exists(releases)
+            ? Directory.GetFiles(releases, Prefix + "*.exe").OrderByDescending(VersionOf, Comparer<string>.Create(CompareVersions)).FirstOrDefault()
+            : null;
 
         private static string VersionOf(string installer) => Path.GetFileNameWithoutExtension(installer).Substring(Prefix.Length);
 

@@ -5,21 +5,12 @@ public class ActivationTests
 {
     public ActivationTests(Cloud _) => Cloud.Reset();
 
-    private static Button Fill(Form form, string email, string secret)
-    {
-        form.Show();
-        var fields = new List<TextBox>();
-        Ui.Find<TextBox>(form, t => { fields.Add(t); return false; });
-        fields[0].Text = email;
-        fields[1].Text = secret;
-        return Ui.Find<Button>(form, b => b.Text.StartsWith("Activate"));
-    }
-
     [Fact]
     public void DeviceActivationAsksForBothFields() => Ui.Run(() =>
     {
         var form = new TeltadorActivationForm();
-        Fill(form, "owner@shop.example", "").PerformClick();
+        form.Show();
+        Ui.Fill(form, "owner@shop.example", "").PerformClick();
         Assert.NotNull(Ui.Find<Label>(form, l => l.Text == "Email and password are required."));
         Assert.False(form.ActivationSucceeded);
     });
@@ -28,7 +19,8 @@ public class ActivationTests
     public void RefusedDeviceActivationShowsErrorAndHintAndSavesNothing() => Ui.Run(() =>
     {
         var form = new TeltadorActivationForm();
-        Fill(form, "owner@shop.example", "wrong").PerformClick();
+        form.Show();
+        Ui.Fill(form, "owner@shop.example", "wrong").PerformClick();
         Ui.Pump(() => Ui.Find<Label>(form, l => l.Text == "Activation refused. This licence server stand-in activates no device.") != null);
         Assert.False(form.ActivationSucceeded);
         Assert.False(TeltadorLicense.HasActivation());
@@ -39,11 +31,12 @@ public class ActivationTests
     public void LicenceKeyDialogAsksForEmailAndCode() => Ui.Run(() =>
     {
         var form = new ActivationForm("http://127.0.0.1");
-        var activate = Fill(form, "owner@shop.example", "");
+        form.Show();
+        var activate = Ui.Fill(form, "owner@shop.example", "");
         activate.PerformClick();
         Assert.NotNull(Ui.Find<Label>(form, l => l.Text == "Email and access code are required."));
         Assert.NotEqual(DialogResult.OK, form.DialogResult);
-        Fill(form, "owner@shop.example", " CODE-1 ");
+        Ui.Fill(form, "owner@shop.example", " CODE-1 ");
         activate.PerformClick();
         Assert.Equal(DialogResult.OK, form.DialogResult);
         Assert.Equal(("owner@shop.example", "CODE-1"), (form.Email, form.Code));

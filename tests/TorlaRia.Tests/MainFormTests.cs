@@ -73,11 +73,7 @@ public class MainFormTests
         Ui.OnForm = f =>
         {
             if (!(f is ActivationForm) || f.DialogResult != DialogResult.None) return false;
-            var fields = new List<TextBox>();
-            Ui.Find<TextBox>(f, t => { fields.Add(t); return false; });
-            fields[0].Text = "owner@shop.example";
-            fields[1].Text = "CODE-1";
-            Ui.Find<Button>(f, b => b.Text == "Activate").PerformClick();
+            Ui.Fill(f, "owner@shop.example", "CODE-1").PerformClick();
             return true;
         };
         var form = new MainForm();

@@ -79,8 +79,19 @@ static class Ui
         }
     }
 
-    public static T Find<T>(Control root, Func<T, bool> match) where T : Control =>
-        root.Controls.Cast<Control>().Select(c => c is T t && match(t) ? t : Find(c, match)).FirstOrDefault(c => c != null);
+    public static IEnumerable<T> All<T>(Control root) where T : Control =>
+        root.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : new T[0]).Concat(All<T>(c)));
+
+    public static T Find<T>(Control root, Func<T, bool> match) where T : Control => All<T>(root).FirstOrDefault(match);
+
+    // Types into an activation dialog's two fields and gives back its Activate button.
+    public static Button Fill(Form form, string email, string secret)
+    {
+        var fields = All<TextBox>(form).ToList();
+        fields[0].Text = email;
+        fields[1].Text = secret;
+        return Find<Button>(form, b => b.Text.StartsWith("Activate"));
+    }
 
     public static string Texts(Control root) => string.Join("\n", root.Controls.Cast<Control>().Select(c => c.Text + "\n" + Texts(c)));
 
