@@ -31,6 +31,7 @@ namespace TorlaRia
                     var latest = doc.GetProperty("latest_version").GetString();
                     var url = doc.GetProperty("download_url").GetString();
                     var sha = doc.TryGetProperty("sha256", out var sh) ? sh.GetString() : "";
+                    if (string.IsNullOrEmpty(sha)) return false; // never launch an installer that can't be checked
 
                     var tmp = Path.Combine(Path.GetTempPath(), $"TORLARIA-Setup-{latest}.exe");
                     using (var fs = new FileStream(tmp, FileMode.Create))

@@ -121,11 +121,15 @@ public class MainFormTests
     public void UpdateWithWrongSizeOrShaIsDiscarded() => Ui.Run(() =>
     {
         Ui.Answer = DialogResult.Yes;
-        Cloud.Fake(sha: "", size: 3); // sha from the manifest
+        Cloud.Fake(sha: "", size: 3, manifestSha: "00ff"); // sha from the manifest
         Open();
         Ui.Pump(() => Ui.Messages.Any(m => m.StartsWith("Update: Download size mismatch. Got 15 bytes, expected 3.")) && !File.Exists(Cloud.Installer("9.0.0")));
         Cloud.Fake(sha: "", size: 15, manifestSha: "00ff");
         Open();
         Ui.Pump(() => Ui.Messages.Any(m => m.StartsWith("Update: Downloaded file failed integrity check.")) && !File.Exists(Cloud.Installer("9.0.0")));
+        Cloud.Fake(sha: "", size: 15); // no sha anywhere: nothing is fetched or launched
+        Open();
+        Ui.Pump(() => Ui.Messages.Any(m => m.StartsWith("TORLARIA: Update check failed: no checksum was given for 9.0.0")));
+        Assert.False(File.Exists(Cloud.Installer("9.0.0")));
     });
 }

@@ -94,9 +94,12 @@ public class StartupTests
     [Fact]
     public void PreActivationUpdateGoesOnWithoutAGoodUpdate() => Ui.Run(() =>
     {
-        Cloud.Fake(sha: "00ff", size: 0);
-        Assert.False(PreActivationUpdater.CheckAndInstallIfAvailable("1.10.4"));
-        Assert.False(File.Exists(Cloud.Installer("9.0.0")));
+        foreach (var sha in new[] { "00ff", "" }) // a wrong checksum, or none
+        {
+            Cloud.Fake(sha, size: 0);
+            Assert.False(PreActivationUpdater.CheckAndInstallIfAvailable("1.10.4"));
+            Assert.False(File.Exists(Cloud.Installer("9.0.0")));
+        }
         Cloud.Use(Cloud.Stub);
         Cloud.Release("1.10.4");
         Assert.False(PreActivationUpdater.CheckAndInstallIfAvailable("1.10.4"));

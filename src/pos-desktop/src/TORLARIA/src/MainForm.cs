@@ -460,6 +460,8 @@ namespace TorlaRia
                     }
                     catch { }
                 }
+                if (string.IsNullOrEmpty(expectedSha))
+                    throw new InvalidDataException("no checksum was given for " + latest + ", so it can't be verified.");
 
                 string notes = "";
                 if (doc.TryGetProperty("changelog", out var cl) && cl.ValueKind == JsonValueKind.Array)
