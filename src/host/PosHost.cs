@@ -192,11 +192,11 @@ public class PosHost
             doc.PrintPage += (sender, ev) => {
                 using var font = new System.Drawing.Font("Courier New", 10f, System.Drawing.FontStyle.Regular);
                 using var brush = new System.Drawing.SolidBrush(System.Drawing.Color.Black);
-                float y = ev.MarginBounds.Top;
+                float y = 0; // the origin already sits at the top-left margin
                 float lineH = font.GetHeight(ev.Graphics!);
-                while (currentLine < lines.Length && y + lineH <= ev.MarginBounds.Bottom) {
+                while (currentLine < lines.Length && y + lineH <= ev.MarginBounds.Height) {
                     string ln = lines[currentLine] ?? "";
-                    ev.Graphics!.DrawString(ln.Length == 0 ? " " : ln, font, brush, ev.MarginBounds.Left, y);
+                    ev.Graphics!.DrawString(ln.Length == 0 ? " " : ln, font, brush, 0, y);
                     y += lineH;
                     currentLine++;
                     linesPrinted++;
