@@ -14,7 +14,7 @@ public class PosHost
     public string Ping() => "ok";
 
     /// <summary>
-    /// Write a JSON backup to %LOCALAPPDATA%\ProqalPOS\backups\auto-YYYY-MM-DD.json
+    /// Write a JSON backup to %LOCALAPPDATA%\TorlaRia\backups\auto-YYYY-MM-DD.json
     /// Returns JSON { ok: bool, path: string, size: number } or { ok:false, error }
     /// </summary>
     public string WriteBackup(string contents)

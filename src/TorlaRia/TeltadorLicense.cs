@@ -21,7 +21,7 @@ namespace TorlaRia
         public const string APP_VERSION = "1.10.5";
 
         // Where the activation token + meta live on disk.
-        // %LOCALAPPDATA%\ProqalPos\License\ (per-user).
+        // %LOCALAPPDATA%\TorlaRia\License\ (per-user).
         private static readonly string DataDir = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "TorlaRia", "License");
