@@ -178,7 +178,7 @@ namespace TorlaRia
         {
             MessageBox.Show(
                 this,
-                $"TORLARIA v{AppVersion}\n\nOffline-first point of sale.\nLocal data: %LOCALAPPDATA%\\TorlaRia\\\nWeb: https://vendor.example/pos\n\n(c) 2026 EVVARIX BOOKS",
+                $"TORLARIA v{AppVersion}\n\nOffline-first point of sale.\nLocal data: %LOCALAPPDATA%\\TorlaRia\\\nWeb: {MarketingUrl}\n\n(c) 2026 EVVARIX BOOKS",
                 "About TORLARIA",
                 MessageBoxButtons.OK, MessageBoxIcon.Information);
         }

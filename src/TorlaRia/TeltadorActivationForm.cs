@@ -31,7 +31,7 @@ public class TeltadorActivationForm : Form {
             ForeColor = Color.White, AutoSize = true, Location = new Point(32, 24)
         });
         header.Controls.Add(new Label {
-            Text = "v1.10.5 - Cloud activation", Font = new Font("Segoe UI", 9f),
+            Text = "v" + TeltadorLicense.APP_VERSION + " - Cloud activation", Font = new Font("Segoe UI", 9f),
             ForeColor = Color.FromArgb(200, 220, 200), AutoSize = true, Location = new Point(32, 64)
         });
         Controls.Add(header);

@@ -395,7 +395,7 @@ namespace TorlaRia
 
             var header = new Panel { Dock = DockStyle.Top, Height = 90, BackColor = System.Drawing.Color.FromArgb(153, 27, 27) };
             var title = new Label { Text = "License Required", Font = new System.Drawing.Font("Georgia", 18F, System.Drawing.FontStyle.Bold), ForeColor = System.Drawing.Color.White, AutoSize = true, Location = new System.Drawing.Point(32, 28) };
-            var sub = new Label { Text = "TORLARIA v1.10.5", Font = new System.Drawing.Font("Segoe UI", 9F), ForeColor = System.Drawing.Color.FromArgb(252, 220, 220), AutoSize = true, Location = new System.Drawing.Point(32, 60) };
+            var sub = new Label { Text = "TORLARIA v" + TeltadorLicense.APP_VERSION, Font = new System.Drawing.Font("Segoe UI", 9F), ForeColor = System.Drawing.Color.FromArgb(252, 220, 220), AutoSize = true, Location = new System.Drawing.Point(32, 60) };
             header.Controls.Add(title); header.Controls.Add(sub);
             Controls.Add(header);
 
