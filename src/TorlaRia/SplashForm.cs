@@ -144,9 +144,9 @@ public class SplashForm : Form
         }
         var seg = 60f;
         using (var segPath = RoundedRect((barX + (_progPos % ((int)barW + (int)seg)) - seg), barY, seg, barH, barH / 2))
-        using (var currentColor = new SolidBrush(Color.FromArgb(14, 159, 110)))
+        using (var segBrush = new SolidBrush(Color.FromArgb(14, 159, 110)))
         {
-            g.FillPath(currentColor, segPath);
+            g.FillPath(segBrush, segPath);
         }
     }
 
