@@ -521,21 +521,18 @@ namespace TorlaRia
                     return;
                 }
 
-                if (!string.IsNullOrEmpty(expectedSha))
+                using (var sha = System.Security.Cryptography.SHA256.Create())
+                using (var fs = File.OpenRead(tempPath))
                 {
-                    using (var sha = System.Security.Cryptography.SHA256.Create())
-                    using (var fs = File.OpenRead(tempPath))
+                    byte[] hash = sha.ComputeHash(fs);
+                    var sb = new StringBuilder();
+                    foreach (var b in hash) sb.Append(b.ToString("x2"));
+                    string actualSha = sb.ToString();
+                    if (!string.Equals(actualSha, expectedSha, StringComparison.OrdinalIgnoreCase))
                     {
-                        byte[] hash = sha.ComputeHash(fs);
-                        var sb = new StringBuilder();
-                        foreach (var b in hash) sb.Append(b.ToString("x2"));
-                        string actualSha = sb.ToString();
-                        if (!string.Equals(actualSha, expectedSha, StringComparison.OrdinalIgnoreCase))
-                        {
-                            Invoke(new Action(() => MessageBox.Show(this, "Downloaded file failed integrity check. The download will be discarded. Try again later.", "Update", MessageBoxButtons.OK, MessageBoxIcon.Warning)));
-                            try { File.Delete(tempPath); } catch { }
-                            return;
-                        }
+                        Invoke(new Action(() => MessageBox.Show(this, "Downloaded file failed integrity check. The download will be discarded. Try again later.", "Update", MessageBoxButtons.OK, MessageBoxIcon.Warning)));
+                        try { File.Delete(tempPath); } catch { }
+                        return;
                     }
                 }
 

@@ -37,17 +37,14 @@ namespace TorlaRia
                     using (var fs = new FileStream(tmp, FileMode.Create))
                         http.GetStreamAsync(url).GetAwaiter().GetResult().CopyTo(fs);
 
-                    if (!string.IsNullOrEmpty(sha))
+                    using (var sha256 = SHA256.Create())
+                    using (var fs = File.OpenRead(tmp))
                     {
-                        using (var sha256 = SHA256.Create())
-                        using (var fs = File.OpenRead(tmp))
+                        var actual = BitConverter.ToString(sha256.ComputeHash(fs)).Replace("-", "").ToLower();
+                        if (actual != sha.ToLower())
                         {
-                            var actual = BitConverter.ToString(sha256.ComputeHash(fs)).Replace("-", "").ToLower();
-                            if (actual != sha.ToLower())
-                            {
-                                File.Delete(tmp);
-                                return false;
-                            }
+                            File.Delete(tmp);
+                            return false;
                         }
                     }
 
